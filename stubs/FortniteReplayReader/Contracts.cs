@@ -1,0 +1,5 @@
+// Stand-in du paquet Unreal.Core : seuls les membres que 001_CoffresReplayReader appelle.
+namespace Unreal.Core.Contracts;
+
+/// <summary>Un groupe d'export décodé.</summary>
+public interface INetFieldExportGroup { }
