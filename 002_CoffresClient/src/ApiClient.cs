@@ -165,9 +165,9 @@ public sealed class ApiClient
         // file in memory.
         using var res = await http.GetAsync(Url("/telecharger"), HttpCompletionOption.ResponseHeadersRead, ct);
         res.EnsureSuccessStatusCode();
-        await using var input = await res.Content.ReadAsStreamAsync(ct);
+        using var input = await res.Content.ReadAsStreamAsync(ct);
         // FileMode.Create overwrites any existing file at the destination.
-        await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None);
         await input.CopyToAsync(output, ct);
     }
 

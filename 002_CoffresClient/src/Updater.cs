@@ -14,7 +14,7 @@ public static class Updater
     public static bool IsNewer(string latest, string current)
         => Version.TryParse(latest, out var l) && Version.TryParse(current, out var c) && l > c;
 
-    private static string ExePath => Environment.ProcessPath ?? throw new InvalidOperationException("Chemin de l'exe inconnu");
+    private static string ExePath => System.Reflection.Assembly.GetEntryAssembly()?.Location ?? throw new InvalidOperationException("Chemin de l'exe inconnu");
     private static string Dir => Path.GetDirectoryName(ExePath)!;
     private static string NewPath => Path.Combine(Dir, Path.GetFileNameWithoutExtension(ExePath) + ".nouveau.tmp");
     private static string OldPath => Path.Combine(Dir, Path.GetFileNameWithoutExtension(ExePath) + ".ancien.tmp");
@@ -33,7 +33,7 @@ public static class Updater
             if (expectedSize < 1_000_000 || (v.Size is { } s && expectedSize != s))
                 return Refused("fichier téléchargé incomplet");
 
-            await using (var fs = File.OpenRead(NewPath))
+            using (var fs = File.OpenRead(NewPath))
             {
                 var head = new byte[2];
                 if (await fs.ReadAsync(head, ct) != 2 || head[0] != 0x4D || head[1] != 0x5A)
