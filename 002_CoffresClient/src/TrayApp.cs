@@ -222,11 +222,21 @@ public sealed class TrayApp : ApplicationContext
 
     private void Quitter()
     {
-        _signal.Unregister(null);
-        _worker.Dispose();
-        _icone.Visible = false;
-        _icone.Dispose();
-        _overlay.Close();
+        Dispose();
         ExitThread();
+    }
+
+    /// <summary>Arrête le surveillant et retire l'icône et l'overlay.</summary>
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            _signal.Unregister(null);
+            _worker.Dispose();
+            _icone.Visible = false;
+            _icone.Dispose();
+            _overlay.Close();
+        }
+        base.Dispose(disposing);
     }
 }

@@ -14,7 +14,7 @@ public static class Updater
     public static bool IsNewer(string latest, string current)
         => Version.TryParse(latest, out var l) && Version.TryParse(current, out var c) && l > c;
 
-    private static string ExePath => System.Reflection.Assembly.GetEntryAssembly()?.Location ?? throw new InvalidOperationException("Chemin de l'exe inconnu");
+    private static string ExePath => typeof(Updater).Assembly.Location is { Length: > 0 } p ? p : throw new InvalidOperationException("Chemin de l'exe inconnu");
     private static string Dir => Path.GetDirectoryName(ExePath)!;
     private static string NewPath => Path.Combine(Dir, Path.GetFileNameWithoutExtension(ExePath) + ".nouveau.tmp");
     private static string OldPath => Path.Combine(Dir, Path.GetFileNameWithoutExtension(ExePath) + ".ancien.tmp");
