@@ -37,8 +37,6 @@ public class ReplayReader
     private const uint FileMagic = 0x1CA2E27F;
     private const uint HistoryCustomVersions = 7;
 
-    protected readonly ILogger? _logger;
-    protected readonly ParseMode _parseMode;
     protected NetGuidCache _netGuidCache = new();
     /// <summary>Canaux ouverts, par indice ; null pour un canal fermé.</summary>
     protected UChannel?[] Channels = new UChannel?[32768];
@@ -48,11 +46,8 @@ public class ReplayReader
     private uint? _recorder;
     private Dictionary<string, Type>? _exportTypes;
 
-    public ReplayReader(ILogger? logger = null, ParseMode parseMode = ParseMode.Minimal)
-    {
-        _logger = logger;
-        _parseMode = parseMode;
-    }
+    /// <summary>Ce stand-in ne journalise rien et lit tout, quel que soit le mode.</summary>
+    public ReplayReader(ILogger? logger = null, ParseMode parseMode = ParseMode.Minimal) { }
 
     public FortniteReplay ReadReplay(Stream stream)
     {
@@ -77,7 +72,7 @@ public class ReplayReader
                     var group = new NetFieldExportGroup { PathName = br.ReadString() };
                     group.NetFieldExports = new NetFieldExport?[br.ReadInt32()];
                     for (var i = 0; i < group.NetFieldExports.Length; i++)
-                        group.NetFieldExports[i] = new NetFieldExport { Handle = (uint)i, Name = br.ReadString() };
+                        group.NetFieldExports[i] = new NetFieldExport { Name = br.ReadString() };
                     groups[index] = group;
                     break;
                 }
@@ -85,7 +80,7 @@ public class ReplayReader
                 {
                     var channel = br.ReadUInt32();
                     var actor = new NetworkGUID { Value = br.ReadUInt32() };
-                    Channels[channel] = new UChannel { ChannelIndex = channel, Actor = actor };
+                    Channels[channel] = new UChannel { Actor = actor };
                     OnChannelOpened(channel, actor);
                     break;
                 }

@@ -16,7 +16,6 @@ public class ActorGuid
 
 public class NetFieldExport
 {
-    public uint Handle { get; set; }
     public string Name { get; set; } = "";
 }
 
@@ -36,7 +35,6 @@ public class NetDeltaUpdate
 
 public class UChannel
 {
-    public uint ChannelIndex { get; set; }
     public NetworkGUID? Actor { get; set; }
 }
 
