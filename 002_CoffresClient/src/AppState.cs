@@ -37,6 +37,7 @@ public sealed class AppState
     /// <summary>
     /// Keys are file paths compared case-insensitively, matching Windows path rules.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, FileRecord> Files { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
     public List<MatchSummary> PendingUploads { get; set; } = new();

@@ -232,6 +232,11 @@ public sealed class ReplayWorker : IDisposable
                 _state.PendingUploads.RemoveAt(0);
                 _state.Save();
             }
+            catch when (!ct.IsCancellationRequested)
+            {
+                // Site injoignable : la tête reste en place et l'analyse des replays suit.
+                break;
+            }
         }
     }
 

@@ -37,7 +37,7 @@ public static class Updater
             {
                 var head = new byte[2];
                 if (await fs.ReadAsync(head, ct) != 2 || head[0] != 0x4D || head[1] != 0x5A)
-                    return Refused("ce n'est pas un exe");
+                { fs.Dispose(); return Refused("ce n'est pas un exe"); }
 
                 fs.Position = 0;
                 var expected = v.Sha256;
@@ -45,7 +45,7 @@ public static class Updater
                 {
                     var actual = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct)).ToLowerInvariant();
                     if (!string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase))
-                        return Refused("empreinte différente de celle annoncée par le site");
+                    { fs.Dispose(); return Refused("empreinte différente de celle annoncée par le site"); }
                 }
                 // Pas d'empreinte annoncée (site qui ne la renvoie pas encore) : on se rabat sur la taille.
             }

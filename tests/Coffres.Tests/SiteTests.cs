@@ -52,10 +52,15 @@ public class SiteTests(SiteFixture site)
         await Assert.ThrowsAnyAsync<HttpRequestException>(worker.RefreshNowAsync);
         Assert.Single(state.PendingUploads);
 
+        // L'envoi en attente qui échoue n'empêche pas d'analyser la partie suivante.
+        Replays.Ecrire(Replays.Exemple.Select(l => l.Replace("6f1e2d3c", "0f1e2d3c")), Demo("suivante"));
+        await Assert.ThrowsAnyAsync<HttpRequestException>(worker.RefreshNowAsync);
+        Assert.Equal(2, state.PendingUploads.Count);
+
         state.ServerUrl = site.Url;
         await worker.RefreshNowAsync();
         Assert.Empty(state.PendingUploads);
-        Assert.Equal(1, (await api.GetMeAsync()).Matches);
+        Assert.Equal(2, (await api.GetMeAsync()).Matches);
     }
 
     [Fact]
