@@ -14,23 +14,23 @@ public sealed class AppState
     public string DeviceToken { get; set; } = "";
     public DateTime InstalledAtUtc { get; set; } = DateTime.UtcNow;
     public bool LinkPageOpened { get; set; }
-    /// <summary>13.14 — Version des paramètres personnalisables que le site a déjà reçue de cet appareil.</summary>
+    /// <summary>Version des paramètres personnalisables que le site a déjà reçue de cet appareil.</summary>
     public int ParamsVersion { get; set; }
     public bool OverlayEnabled { get; set; } = true;
     public OverlayCorner OverlayCorner { get; set; } = OverlayCorner.HautCentre;
     public double OverlayScale { get; set; } = 1.0;
-    /// <summary>15.1.5 — Position de l'overlay posée à la main ; null = pas de position mémorisée.</summary>
+    /// <summary>Position de l'overlay posée à la main ; null = pas de position mémorisée.</summary>
     public double? OverlayX { get; set; }
     public double? OverlayY { get; set; }
-    /// <summary>15.8.12 — L'overlay complet (verre fumé) ou réduit au coffre + acronyme.</summary>
+    /// <summary>L'overlay complet (verre fumé) ou réduit au coffre + acronyme.</summary>
     public bool OverlayExpanded { get; set; }
     public bool ImportOldReplays { get; set; }
-    /// <summary>15.7.4 — C.-à-d. que le premier lancement, boîte « Démarrer » comprise, a été traité ;
+    /// <summary>C.-à-d. que le premier lancement, boîte « Démarrer » comprise, a été traité ;
     /// propre à cet utilisateur Windows (ce dossier) — un autre compte voit donc le premier lancement.</summary>
     public bool StartupConfigured { get; set; }
-    /// <summary>15.1.1 — Dernière réponse du site, pour un overlay sans case à « — ».</summary>
+    /// <summary>Dernière réponse du site, pour un overlay sans case à « — ».</summary>
     public CachedMe? LastMe { get; set; }
-    /// <summary>15.7.1 — Dernier match envoyé OU rejeté par le site depuis ce PC (parts incluses).</summary>
+    /// <summary>Dernier match envoyé OU rejeté par le site depuis ce PC (parts incluses).</summary>
     public int? LastMatchOpened { get; set; }
     public int? LastMatchDestroyed { get; set; }
     public DateTime? LastMatchAtUtc { get; set; }
@@ -44,7 +44,7 @@ public sealed class AppState
 
     [JsonIgnore] private readonly object _lock = new();
     [JsonIgnore] public static string Folder { get; set; } = "";
-    /// <summary>15.6.0 — C.-à-d. démarrée depuis un dossier amovible ; fixé une fois, au lancement.</summary>
+    /// <summary>C.-à-d. démarrée depuis un dossier amovible ; fixé une fois, au lancement.</summary>
     [JsonIgnore] public static bool IsPortable { get; set; }
     private static string FilePath => Path.Combine(Folder, "etat.json");
 
@@ -125,7 +125,7 @@ public sealed class AppState
         .GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == "ServerUrl")?.Value ?? "";
 
-    /// <summary>15.6.0 — Texte fixe de la signature d'overlay (défini au build).
+    /// <summary>Texte fixe de la signature d'overlay (défini au build).
     /// Non modifiable depuis l'application.</summary>
     public static string BuiltInWatermark { get; } = Assembly.GetExecutingAssembly()
         .GetCustomAttributes<AssemblyMetadataAttribute>()

@@ -1,6 +1,6 @@
 namespace Coffres.Client;
 
-/// <summary>15.1.1 — Dernier état reçu du site, mémorisé ici pour que l'overlay ne reste plus
+/// <summary>Dernier état reçu du site, mémorisé ici pour que l'overlay ne reste pas
 /// figé à 0 tant que la première interrogation du cycle n'a pas abouti.</summary>
 public sealed class CachedMe
 {
@@ -13,7 +13,7 @@ public sealed class CachedMe
     public long Opened { get; set; }
     public long Destroyed { get; set; }
     public long Matches { get; set; }
-    /// <summary>15.8.11 — Le compteur du site au moment où cet appareil a envoyé sa première donnée.
+    /// <summary>Le compteur du site au moment où cet appareil a envoyé sa première donnée.
     /// Null : pas encore connu.</summary>
     public long? StartingTotal { get; set; }
 }

@@ -2,7 +2,7 @@ using System.Drawing.Drawing2D;
 
 namespace Coffres.Client;
 
-/// <summary>15.1.4 — Le coffre, dessiné en vectoriel (lisible de 16 à 256 px) :
+/// <summary>Le coffre, dessiné en vectoriel (lisible de 16 à 256 px) :
 /// corps bois, couvercle, barre dorée et serrure claire.</summary>
 public static class ChestArt
 {

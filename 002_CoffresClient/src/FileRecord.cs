@@ -2,9 +2,9 @@ namespace Coffres.Client;
 
 public sealed class FileRecord
 {
-    /// <summary>15.0.1 — taille du fichier (octets) au moment du dernier tir. Sert de signature fiable.</summary>
+    /// <summary>Taille du fichier (octets) au moment du dernier tir. Sert de signature fiable.</summary>
     public long Size { get; set; }
-    /// <summary>15.0.1 — date de modification (DateTimeOffset converti en ticks UTC).</summary>
+    /// <summary>Date de modification (DateTimeOffset converti en ticks UTC).</summary>
     public long MtimeTicks { get; set; }
     /// <summary>
     /// Only these four values are written by the shown code's callers; an empty string means the

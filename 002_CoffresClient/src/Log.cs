@@ -4,7 +4,7 @@ public static class Log
 {
     private static readonly object Lock = new();
 
-    // 15.8.4 — Journal de diagnostic : chaque message y est inscrit avec la date et la version,
+    // Journal de diagnostic : chaque message y est inscrit avec la date et la version,
     // suivi, le cas échéant, du type et du message de l'exception.
     public static void Write(string message, Exception? ex = null)
     {
