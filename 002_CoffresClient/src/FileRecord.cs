@@ -7,9 +7,9 @@ public sealed class FileRecord
     /// <summary>Date de modification (DateTimeOffset converti en ticks UTC).</summary>
     public long MtimeTicks { get; set; }
     /// <summary>
-    /// Only these four values are written by the shown code's callers; an empty string means the
-    /// file has not been classified yet.
+    /// ReplayWorker writes only these five values; an empty string means the file has not been
+    /// classified yet.
     /// </summary>
-    public string Status { get; set; } = "";   // "new" | "done" | "later" | "skipped"
+    public string Status { get; set; } = "";   // "done" | "skipped" | "error" | "retry" | "incomplete"
     public int Attempts { get; set; }
 }
