@@ -29,8 +29,8 @@ public static class Updater
 
             // Si on coupe pendant le téléchargement, le fichier est plus petit que ce qui était annoncé.
             // Contrôle minimal, indépendant de l'empreinte.
-            var expectedSize = new FileInfo(NewPath).Length;
-            if (expectedSize < 1_000_000 || (v.Size is { } s && expectedSize != s))
+            var actualSize = new FileInfo(NewPath).Length;
+            if (actualSize < 1_000_000 || (v.Size is { } s && actualSize != s))
                 return Refused("fichier téléchargé incomplet");
 
             using (var fs = File.OpenRead(NewPath))
