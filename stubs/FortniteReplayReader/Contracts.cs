@@ -1,4 +1,4 @@
-// Stand-in du paquet Unreal.Core : seuls les membres que 001_CoffresReplayReader appelle.
+// Stand-in du paquet Unreal.Core : seuls les membres que Coffres.ReplayReader appelle.
 namespace Unreal.Core.Contracts;
 
 /// <summary>Un groupe d'export décodé.</summary>

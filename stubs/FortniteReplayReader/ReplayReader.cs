@@ -1,5 +1,5 @@
 // Stand-in du paquet FortniteReplayReader (aucun registre ne le sert ici) : seuls les membres
-// que 001_CoffresReplayReader appelle, écrits d'après ces appels. Il lit un format simple,
+// que Coffres.ReplayReader appelle, écrits d'après ces appels. Il lit un format simple,
 // propre à ce stand-in, que le stand-in du jeu (stubs/Fortnite) écrit. Tout est en petit-boutiste
 // (BinaryReader) :
 //

@@ -1,5 +1,5 @@
 // Stand-in du paquet Unreal.Core (aucun registre ne le sert ici) : seuls les membres que
-// 001_CoffresReplayReader appelle, écrits d'après ces appels. Les bits se lisent du bit de
+// Coffres.ReplayReader appelle, écrits d'après ces appels. Les bits se lisent du bit de
 // poids faible au bit de poids fort de chaque octet ; un entier « packed » est une suite
 // d'octets dont le bit 0 dit qu'un octet suit et les bits 1 à 7 portent 7 bits de la valeur.
 namespace Unreal.Core;

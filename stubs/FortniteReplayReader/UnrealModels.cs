@@ -1,4 +1,4 @@
-// Stand-in du paquet Unreal.Core : seuls les membres que 001_CoffresReplayReader appelle.
+// Stand-in du paquet Unreal.Core : seuls les membres que Coffres.ReplayReader appelle.
 using Unreal.Core.Contracts;
 
 namespace Unreal.Core.Models;
